@@ -1,7 +1,4 @@
 using System.Windows.Forms;
-using AVCCorrector;
-using Muxer.Streams;
-using AvEval;
 
 namespace Muxer.AvcCorrector {
 	public class AvcCorrector {
