@@ -3029,8 +3029,9 @@ namespace Muxer.AvcCorrector
                             // A GOP-start frame that ends the current GOP is not added. It is kept
                             // in buffered_frame_nals and opens the next call's GOP. On the first
                             // call the very first frame is both added and kept, and collection
-                            // continues.
-                            if (buffered_frame_nals == null || !frameNals.GOPstart)
+                            // continues. The last frame of the stream is added even when it starts
+                            // a GOP, since no next call follows.
+                            if (buffered_frame_nals == null || !frameNals.GOPstart || !not_finish)
                             {
                                 GOPFrames.Add(frameNals);
                             }

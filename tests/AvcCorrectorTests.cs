@@ -95,6 +95,14 @@ namespace Muxer.AvcCorrector.Tests {
 		}
 
 		[Fact]
+		public void CorrectKeepsALastAccessUnitThatOpensAGop() {
+			string input = Copy("intra.264"), output = Out("out.264");
+			new AvcCorrector(input).Correct(output, false);
+			Assert.Equal(AccessUnits(input), AccessUnits(output));
+			Assert.Equal(Slices(input).Last(), Slices(output).Last());
+		}
+
+		[Fact]
 		public void ProgressComesOncePerGopAndCanAbort() {
 			string input = Copy("plain.264");
 			int calls = 0;
