@@ -3569,7 +3569,7 @@ namespace Muxer.AvcCorrector
                                                     // A single 1 bit is seq_parameter_set_id 0 in
                                                     // Exp-Golomb code.
                                                     bw.SetBits(1, 1);
-                                                    if(vui_parameters.nal_hrd_parameters_present_flag)
+                                                    if(vui_parameters.nal_hrd_parameters != null)
                                                     {
                                                         for (int SchedSelIdx = 0; SchedSelIdx <= (int)vui_parameters.nal_hrd_parameters.cpb_cnt_minus1; SchedSelIdx++)
                                                         {

@@ -103,6 +103,16 @@ namespace Muxer.AvcCorrector.Tests {
 		}
 
 		[Fact]
+		public void EveryBufferingPeriodCarriesItsInitialDelays() {
+			string output = Out("out.264");
+			new AvcCorrector(Copy("plain.264")).Correct(output, false);
+			// An SEI unit whose first message has payloadType 0; the byte after it is payloadSize.
+			List<byte[]> bufferingPeriods = Nals(output).Where(n => Type(n) == 6 && n[1] == 0).ToList();
+			Assert.Equal(3, bufferingPeriods.Count);
+			Assert.All(bufferingPeriods, n => Assert.Equal(9, n[2]));
+		}
+
+		[Fact]
 		public void ProgressComesOncePerGopAndCanAbort() {
 			string input = Copy("plain.264");
 			int calls = 0;
