@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Xunit;
 
 namespace Muxer.AvcCorrector.Tests {
@@ -52,8 +53,20 @@ namespace Muxer.AvcCorrector.Tests {
 			return Type(nal) == 1 || Type(nal) == 5 || Type(nal) == 20;
 		}
 
-		static int AccessUnits(string path) {
-			return Nals(path).Count(n => Type(n) == 9 || Type(n) == 24);
+		// Access units start at a delimiter, type 9, or 24 for an MVC dependent view.
+		static List<List<byte[]>> AccessUnits(string path) {
+			List<List<byte[]>> units = new List<List<byte[]>>();
+			foreach(byte[] nal in Nals(path)) {
+				if(Type(nal) == 9 || Type(nal) == 24)
+					units.Add(new List<byte[]>());
+				units[units.Count - 1].Add(nal);
+			}
+			return units;
+		}
+
+		// An SEI unit whose first message is MVC scalable nesting (37) around a message of the given type.
+		static bool Nested(byte[] nal, int payloadType) {
+			return Type(nal) == 6 && nal[1] == 37 && nal[5] == payloadType;
 		}
 
 		static List<string> Slices(string path) {
@@ -98,7 +111,7 @@ namespace Muxer.AvcCorrector.Tests {
 		public void CorrectKeepsALastAccessUnitThatOpensAGop() {
 			string input = Copy("intra.264"), output = Out("out.264");
 			new AvcCorrector(input).Correct(output, false);
-			Assert.Equal(AccessUnits(input), AccessUnits(output));
+			Assert.Equal(AccessUnits(input).Count, AccessUnits(output).Count);
 			Assert.Equal(Slices(input).Last(), Slices(output).Last());
 		}
 
@@ -127,7 +140,57 @@ namespace Muxer.AvcCorrector.Tests {
 				abort = true;
 			};
 			corrector.Correct(Out("first.264"), false);
-			Assert.Equal(8, AccessUnits(Out("first.264")));
+			Assert.Equal(8, AccessUnits(Out("first.264")).Count);
+		}
+
+		[Fact]
+		public void DecodingTimesThatFallBackNeedCorrecting() {
+			string input = Out("twice.264"), output = Out("out.264");
+			byte[] hrd = File.ReadAllBytes(Copy("hrd.264"));
+			File.WriteAllBytes(input, hrd.Concat(hrd).ToArray());
+			Assert.True(new AvcCorrector(input).NeedCorrect(false));
+			new AvcCorrector(input).Correct(output, false);
+			Assert.False(new AvcCorrector(output).NeedCorrect(false));
+		}
+
+		[Fact]
+		public void MvcDependentViewsGetTheirSeisInScalableNesting() {
+			string input = Copy("mvc.264"), output = Out("out.264");
+			new AvcCorrector(input).Correct(output, false);
+			List<List<byte[]>> units = AccessUnits(output);
+			Assert.Equal(24, units.Count);
+			foreach(List<byte[]> unit in units) {
+				List<byte[]> beforeSlice = unit.TakeWhile(n => !IsSlice(n)).ToList();
+				Assert.Contains(beforeSlice, n => Nested(n, 1));
+				Assert.Contains(beforeSlice, n => Encoding.ASCII.GetString(n).Contains("OFMD"));
+				Assert.Equal(unit.Any(n => Type(n) == 15), beforeSlice.Any(n => Nested(n, 0)));
+			}
+			Assert.Equal(3, units.Count(u => u.Any(n => Type(n) == 15)));
+			Assert.Equal(Slices(input), Slices(output));
+			Assert.False(new AvcCorrector(output).NeedCorrect(false));
+		}
+
+		[Fact]
+		public void ACountBeyondItsUnitIsRejected() {
+			string input = Out("corrupt.264");
+			byte[] plain = File.ReadAllBytes(Copy("plain.264"));
+			// A PPS with slice group map type 6 and pic_size_in_map_units_minus1 100000, after the first delimiter.
+			byte[] pps = { 0, 0, 0, 1, 0x68, 0xC4, 0x70, 0x00, 0x0C, 0x35, 0x0F, 0xFF, 0xFC };
+			File.WriteAllBytes(input, plain.Take(6).Concat(pps).Concat(plain.Skip(6)).ToArray());
+			InvalidDataException e = Assert.Throws<InvalidDataException>(() => new AvcCorrector(input).NeedCorrect(false));
+			Assert.Equal("Element count exceeds the size of the NAL unit.", e.Message);
+		}
+
+		[Fact]
+		public void ATruncatedLastGopIsDroppedWhole() {
+			string input = Out("truncated.264"), output = Out("out.264");
+			byte[] plain = File.ReadAllBytes(Copy("plain.264"));
+			int last = plain.Length - 4;
+			while(!(plain[last] == 0 && plain[last + 1] == 0 && plain[last + 2] == 1 && IsSlice(new[] { plain[last + 3] })))
+				last--;
+			File.WriteAllBytes(input, plain.Take(last + 4).ToArray());
+			new AvcCorrector(input).Correct(output, false);
+			Assert.Equal(16, AccessUnits(output).Count);
 		}
 	}
 }
