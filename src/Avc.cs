@@ -1165,6 +1165,7 @@ namespace Muxer.AvcCorrector
                         case 110: return 3600;
                         case 122: return 4800;
                         case 144: return 4800;
+                        case 244: return 4800;
                         // Profiles not listed use 1200.
                         default: return 1200;
                     }
@@ -2017,6 +2018,12 @@ namespace Muxer.AvcCorrector
                                 unit.bitReader.SkipBits(payloadSize * 8);
                                 break;
                         }
+                        // A parsed payload ends with padding bits up to the next byte boundary,
+                        // where the next message starts.
+                        if (unit.bitReader.bufferPosAdditional > 0)
+                        {
+                            unit.bitReader.SkipBits(8 - unit.bitReader.bufferPosAdditional);
+                        }
                     }
 
                     /// <summary>
@@ -2394,12 +2401,12 @@ namespace Muxer.AvcCorrector
                                     }
                                     // time_offset is not part of data_original. It is kept as
                                     // time_offset_original and written separately with
-                                    // time_offset_length bits. A length of 25 is used when neither
+                                    // time_offset_length bits. A length of 24 is used when neither
                                     // HRD is present.
                                     time_offset_length = vui_parameters.nal_hrd_parameters_present_flag ?
                                         vui_parameters.nal_hrd_parameters.time_offset_length :
                                             vui_parameters.vcl_hrd_parameters_present_flag ?
-                                            vui_parameters.vcl_hrd_parameters.time_offset_length : (byte)25;
+                                            vui_parameters.vcl_hrd_parameters.time_offset_length : (byte)24;
                                     /// <summary>
                                     /// Ignore if time_offset_length is 0.
                                     /// </summary>
@@ -2924,9 +2931,9 @@ namespace Muxer.AvcCorrector
                     if (retValue)
                     {
                         // The read that just ended took the next unit's four-byte start code and
-                        // delimiter byte from the stream. The next fill therefore starts after the
-                        // first five buffer bytes, which are reused as that start code and
-                        // delimiter instead of being copied.
+                        // delimiter byte from the stream. They are moved to the first five buffer
+                        // bytes, and the next fill starts after them.
+                        Array.Copy(buffer, bufferPosition - 5, buffer, 0, 5);
                         bufferPosition = 5;
                     }
                     return retValue;
@@ -3151,7 +3158,7 @@ namespace Muxer.AvcCorrector
                                 fi.p_index = fi.d_index + (fn.BAfterCount + 1) * 2;
                                 if (i == 0)
                                 {
-                                    start_gop = save_dts_offset;
+                                    start_gop = fi.d_index;
                                 }
                             }
                             frame_InfoList.Add(fi);
@@ -3162,11 +3169,12 @@ namespace Muxer.AvcCorrector
                     catch (LastGOPDefective)
                     {
                     }
-                    catch (UeofException)
+                    catch (UeofException) when (!not_finish)
                     {
                     }
                     // A defective or truncated last GOP is dropped entirely. Returning null with
-                    // not_finish false makes Load stop without writing those frames.
+                    // not_finish false makes Load stop without writing those frames. The error of
+                    // an earlier GOP goes on to the caller.
                     not_finish = false;
                     return null;
                 }
@@ -3679,7 +3687,7 @@ namespace Muxer.AvcCorrector
                                                     mse.Write(sbuf, 0, sbuf.Length);
                                                 }
                                             }
-                                            else if (rbsp.bitReader.buffer[0] != 0x00 && rbsp.bitReader.buffer[0] != 0x01)
+                                            if (rbsp.bitReader.buffer[0] != 0x00 && rbsp.bitReader.buffer[0] != 0x01)
                                             {
                                                 for (int i = 0; i < rbsp.before0count; i++)
                                                 {
@@ -3791,8 +3799,8 @@ namespace Muxer.AvcCorrector
                                             out initial_cpb_removal_delay);
                                     }
                                     initial_cpb_removal_delay = 90000 *
-                                        (correctedFrameInfo.seq_parameter_set.vui_parameter.nal_hrd_parameters.cpb_size_value_minus1[0] << 4) /
-                                        (correctedFrameInfo.seq_parameter_set.vui_parameter.nal_hrd_parameters.bit_rate_value_minus1[0] << 6);
+                                        ((correctedFrameInfo.seq_parameter_set.vui_parameter.nal_hrd_parameters.cpb_size_value_minus1[0] + 1) << (4 + correctedFrameInfo.seq_parameter_set.vui_parameter.nal_hrd_parameters.cpb_size_scale)) /
+                                        ((correctedFrameInfo.seq_parameter_set.vui_parameter.nal_hrd_parameters.bit_rate_value_minus1[0] + 1) << (6 + correctedFrameInfo.seq_parameter_set.vui_parameter.nal_hrd_parameters.bit_rate_scale));
                                 }
                                 else
                                 {

@@ -14,8 +14,8 @@ namespace Muxer.AvcCorrector {
 		}
 		ulong GetBufferBits(byte count) {
 			// Bits are counted from the buffer start as bufferPos*8 plus bufferPosAdditional; a
-			// read that would reach the very last bit of the buffer already counts as end of data.
-			if(((bufferPos << 3) + bufferPosAdditional + count) >= (buffer.Length << 3))
+			// read that would go past the last bit of the buffer counts as end of data.
+			if(((bufferPos << 3) + bufferPosAdditional + count) > (buffer.Length << 3))
 				throw new UeofException();
 			UInt64 ret;
 			if(count <= (8 - bufferPosAdditional)) {
@@ -48,7 +48,8 @@ namespace Muxer.AvcCorrector {
 					ret |= (UInt64)(buffer[bufferPos]) << count;
 					bufferPos++;
 				}
-				ret |= (UInt64)(buffer[bufferPos]) >> (byte)(8 - count);
+				if(count > 0)
+					ret |= (UInt64)(buffer[bufferPos]) >> (byte)(8 - count);
 				bufferPosAdditional = (byte)count;
 			}
 			return ret;
@@ -99,12 +100,12 @@ namespace Muxer.AvcCorrector {
 		}
 		public void SkipBits(int bitsCount) {
 			int bytesCount = bitsCount / 8;
-			int bits = bitsCount % 8;
-			if(bufferPosAdditional + bits >= 8) {
+			int bits = bitsCount % 8 + bufferPosAdditional;
+			if(bits >= 8) {
 				bytesCount ++;
-				bits = (bufferPosAdditional + bits) - 8;
+				bits -= 8;
 			}
-			if(bufferPos + bytesCount + (bits == 0 ? 0 : 1) >= buffer.Length)
+			if(bufferPos + bytesCount + (bits == 0 ? 0 : 1) > buffer.Length)
 				throw new UeofException();
 			bufferPos += bytesCount;
 			bufferPosAdditional = (byte)bits;

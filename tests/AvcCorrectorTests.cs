@@ -45,6 +45,10 @@ namespace Muxer.AvcCorrector.Tests {
 			return nals;
 		}
 
+		static void Write(string path, IEnumerable<byte[]> nals) {
+			File.WriteAllBytes(path, nals.SelectMany(n => new byte[] { 0, 0, 0, 1 }.Concat(n)).ToArray());
+		}
+
 		static int Type(byte[] nal) {
 			return nal[0] & 31;
 		}
@@ -73,6 +77,11 @@ namespace Muxer.AvcCorrector.Tests {
 			return Nals(path).Where(IsSlice).Select(Convert.ToBase64String).ToList();
 		}
 
+		// The SEI units whose first message has the given payloadType.
+		static List<string> Seis(string path, int payloadType) {
+			return Nals(path).Where(n => Type(n) == 6 && n[1] == payloadType).Select(Convert.ToBase64String).ToList();
+		}
+
 		[Fact]
 		public void MaxProgressIsTheSizeInWholeMiB() {
 			string path = Out("big.264");
@@ -98,6 +107,21 @@ namespace Muxer.AvcCorrector.Tests {
 			new AvcCorrector(input).Correct(output, false);
 			Assert.False(new AvcCorrector(output).NeedCorrect(false));
 			Assert.Equal(Slices(input), Slices(output));
+			// x264's user data SEI stays beside the new timing SEIs.
+			Assert.Equal(Seis(input, 5), Seis(output, 5));
+		}
+
+		[Fact]
+		public void CorrectKeepsClockTimestampsOfAStreamWithoutHrd() {
+			string input = Out("clock.264"), output = Out("out.264");
+			// pic_struct 0 and one clock timestamp with a 24-bit time_offset 0x123456, then the padding.
+			byte[] timing = { 0x0B, 0x0C, 0x05, 0x29, 0x41, 0x89, 0x1A, 0x2B, 0x40 };
+			Write(input, Nals(Copy("picstruct.264")).Select(n => Type(n) == 6 && n[1] == 1 ? new byte[] { 6, 1, 9 }.Concat(timing).Concat(new byte[] { 0x80 }).ToArray() : n));
+			new AvcCorrector(input).Correct(output, false);
+			// The new picture timing puts six bytes of delays in front of the same bits.
+			List<byte[]> timings = Nals(output).Where(n => Type(n) == 6 && n[1] == 1).ToList();
+			Assert.Equal(24, timings.Count);
+			Assert.All(timings, n => Assert.Equal(timing.Concat(new byte[] { 0x80 }), n.Skip(n.Length - 10)));
 		}
 
 		[Fact]
@@ -105,6 +129,10 @@ namespace Muxer.AvcCorrector.Tests {
 			string output = Out("out.264");
 			new AvcCorrector(Copy("hrd.264")).Correct(output, true);
 			Assert.False(new AvcCorrector(output).NeedCorrect(true));
+			// A stream without NAL HRD gets the same initial delays as when the HRD is added.
+			new AvcCorrector(Copy("plain.264")).Correct(Out("spi.264"), true);
+			new AvcCorrector(Copy("plain.264")).Correct(Out("added.264"), false);
+			Assert.Equal(Seis(Out("added.264"), 0), Seis(Out("spi.264"), 0));
 		}
 
 		[Fact]
@@ -151,6 +179,16 @@ namespace Muxer.AvcCorrector.Tests {
 			Assert.True(new AvcCorrector(input).NeedCorrect(false));
 			new AvcCorrector(input).Correct(output, false);
 			Assert.False(new AvcCorrector(output).NeedCorrect(false));
+			// The same with each access unit's SEI messages in one unit: the next message follows a
+			// payload's padding.
+			List<byte[]> joined = new List<byte[]>();
+			foreach(byte[] nal in Nals(input))
+				if(Type(nal) == 6 && Type(joined.Last()) == 6)
+					joined[joined.Count - 1] = joined.Last().Take(joined.Last().Length - 1).Concat(nal.Skip(1)).ToArray();
+				else
+					joined.Add(nal);
+			Write(input, joined);
+			Assert.True(new AvcCorrector(input).NeedCorrect(false));
 		}
 
 		[Fact]
@@ -168,6 +206,16 @@ namespace Muxer.AvcCorrector.Tests {
 			Assert.Equal(3, units.Count(u => u.Any(n => Type(n) == 15)));
 			Assert.Equal(Slices(input), Slices(output));
 			Assert.False(new AvcCorrector(output).NeedCorrect(false));
+			// Dependent views after base views keep their delimiters and get nested SEIs.
+			string mixed = Out("mixed.264");
+			File.WriteAllBytes(mixed, File.ReadAllBytes(Copy("plain.264")).Concat(File.ReadAllBytes(input)).ToArray());
+			new AvcCorrector(mixed).Correct(output, false);
+			Assert.Equal(24, Nals(output).Count(n => Type(n) == 24));
+			Assert.Equal(24, Nals(output).Count(n => Nested(n, 1)));
+			// A subset SPS ending in additional_extension2_flag 1 and one data flag: 0 0 1 becomes 0 1 1 1.
+			Write(mixed, Nals(input).Select(n => Type(n) == 15 ? n.Take(n.Length - 1).Concat(new byte[] { 0x70 }).ToArray() : n));
+			new AvcCorrector(mixed).Correct(output, false);
+			Assert.Equal(24, AccessUnits(output).Count);
 		}
 
 		[Fact]
