@@ -68,18 +68,22 @@ namespace Muxer.AvcCorrector.Tests {
 			return units;
 		}
 
+		// An SEI unit whose first message has the given payloadType.
+		static bool IsSei(byte[] nal, int payloadType) {
+			return Type(nal) == 6 && nal[1] == payloadType;
+		}
+
 		// An SEI unit whose first message is MVC scalable nesting (37) around a message of the given type.
 		static bool Nested(byte[] nal, int payloadType) {
-			return Type(nal) == 6 && nal[1] == 37 && nal[5] == payloadType;
+			return IsSei(nal, 37) && nal[5] == payloadType;
 		}
 
 		static List<string> Slices(string path) {
 			return Nals(path).Where(IsSlice).Select(Convert.ToBase64String).ToList();
 		}
 
-		// The SEI units whose first message has the given payloadType.
-		static List<string> Seis(string path, int payloadType) {
-			return Nals(path).Where(n => Type(n) == 6 && n[1] == payloadType).Select(Convert.ToBase64String).ToList();
+		static List<byte[]> Seis(string path, int payloadType) {
+			return Nals(path).Where(n => IsSei(n, payloadType)).ToList();
 		}
 
 		[Fact]
@@ -116,10 +120,10 @@ namespace Muxer.AvcCorrector.Tests {
 			string input = Out("clock.264"), output = Out("out.264");
 			// pic_struct 0 and one clock timestamp with a 24-bit time_offset 0x123456, then the padding.
 			byte[] timing = { 0x0B, 0x0C, 0x05, 0x29, 0x41, 0x89, 0x1A, 0x2B, 0x40 };
-			Write(input, Nals(Copy("picstruct.264")).Select(n => Type(n) == 6 && n[1] == 1 ? new byte[] { 6, 1, 9 }.Concat(timing).Concat(new byte[] { 0x80 }).ToArray() : n));
+			Write(input, Nals(Copy("picstruct.264")).Select(n => IsSei(n, 1) ? new byte[] { 6, 1, 9 }.Concat(timing).Concat(new byte[] { 0x80 }).ToArray() : n));
 			new AvcCorrector(input).Correct(output, false);
 			// The new picture timing puts six bytes of delays in front of the same bits.
-			List<byte[]> timings = Nals(output).Where(n => Type(n) == 6 && n[1] == 1).ToList();
+			List<byte[]> timings = Seis(output, 1);
 			Assert.Equal(24, timings.Count);
 			Assert.All(timings, n => Assert.Equal(timing.Concat(new byte[] { 0x80 }), n.Skip(n.Length - 10)));
 		}
@@ -147,8 +151,8 @@ namespace Muxer.AvcCorrector.Tests {
 		public void EveryBufferingPeriodCarriesItsInitialDelays() {
 			string output = Out("out.264");
 			new AvcCorrector(Copy("plain.264")).Correct(output, false);
-			// An SEI unit whose first message has payloadType 0; the byte after it is payloadSize.
-			List<byte[]> bufferingPeriods = Nals(output).Where(n => Type(n) == 6 && n[1] == 0).ToList();
+			// The byte after payloadType 0 is payloadSize.
+			List<byte[]> bufferingPeriods = Seis(output, 0);
 			Assert.Equal(3, bufferingPeriods.Count);
 			Assert.All(bufferingPeriods, n => Assert.Equal(9, n[2]));
 		}
