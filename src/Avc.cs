@@ -40,7 +40,7 @@ namespace Muxer.AvcCorrector
         /// <summary>
         /// Points to source stream file handler.
         /// </summary>
-        protected FileStream InFileFile;
+        protected FileStream InFileStream;
         /// <summary>
         /// Used to open source stream file as buffered i/o stream.
         /// </summary>
@@ -64,8 +64,8 @@ namespace Muxer.AvcCorrector
         {
             this.FileName = FileName;
             // FileShare.None keeps the file locked for other openers while this instance lives.
-            InFileFile = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.None);
-            InFile = new BufferedStream(InFileFile, 65536);
+            InFileStream = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.None);
+            InFile = new BufferedStream(InFileStream, 65536);
         }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace Muxer.AvcCorrector
         public void Dispose()
         {
             InFile.Close();
-            InFileFile.Close();
+            InFileStream.Close();
         }
 
         /// <summary>
@@ -86,16 +86,15 @@ namespace Muxer.AvcCorrector
         {
             video_sequence seqData = new video_sequence();
             seqData.progress = OnProgress;
-            FileStream OutFileFile = new FileStream(outFileName, FileMode.Create, FileAccess.Write, FileShare.None);
-            BufferedStream OutFile = new BufferedStream(OutFileFile, 65536);
-            bool xxx;
+            FileStream OutFileStream = new FileStream(outFileName, FileMode.Create, FileAccess.Write, FileShare.None);
+            BufferedStream OutFile = new BufferedStream(OutFileStream, 65536);
             // -1 processes every GOP. correctInAnyCase true sends every frame through rewriting,
             // even one whose HRD already matches. Load closes InFile, so an instance can run only
             // one Correct or NeedCorrect.
-            seqData.Load(InFile, OutFile, -1, out xxx, true, forSPI);
+            seqData.Load(InFile, OutFile, -1, out _, true, forSPI);
             // Load has already closed OutFile, and with it this stream, so this second Close has
             // no further effect.
-            OutFileFile.Close();
+            OutFileStream.Close();
         }
 
         /// <summary>
@@ -148,7 +147,7 @@ namespace Muxer.AvcCorrector
             /// <summary>
             /// Presentation index of the first frame.
             /// </summary>
-            private long first_frame_order_length;
+            private long first_frame_order;
 
             /// <summary>
             /// Presents if the timing parameters were taken from the first GOP.
@@ -164,7 +163,7 @@ namespace Muxer.AvcCorrector
                 // num_units_in_tick 1 and time_scale 50 give 90000 / 50 = 1800 ticks per unit, or
                 // 3600 per frame. An order 4 units after the first frame gives 7200 + 131070 =
                 // 138270.
-                return (ulong)((frame_order - first_frame_order_length) * FrameRateMultiplier / FrameRateDivisor + zero_frame_TS);
+                return (ulong)((frame_order - first_frame_order) * FrameRateMultiplier / FrameRateDivisor + zero_frame_TS);
             }
 
             /// <summary>
@@ -217,7 +216,7 @@ namespace Muxer.AvcCorrector
                                 // an SPS with VUI.
                                 FrameRateMultiplier = frames[0].seq_parameter_set.vui_parameter.num_units_in_tick * 90000u;
                                 FrameRateDivisor = frames[0].seq_parameter_set.vui_parameter.time_scale;
-                                first_frame_order_length = frames[0].p_index;
+                                first_frame_order = frames[0].p_index;
                                 firstTimeParametersSet = true;
                             }
                             // Only the first frame of each GOP is consulted. It carries the SPS
@@ -2059,7 +2058,7 @@ namespace Muxer.AvcCorrector
                         public override void Load(nal_unit unit)
                         {
                             List<long> init_cpb = null;
-                            List<long> init_cpb_of = null;
+                            List<long> init_cpb_offset = null;
                             seq_parameter_set_id = unit.bitReader.GetUe();
                             if (vui_parameters.nal_hrd_parameters_present_flag)
                             {
@@ -2067,20 +2066,20 @@ namespace Muxer.AvcCorrector
                                 {
                                     init_cpb = new List<long>();
                                 }
-                                if (init_cpb_of == null)
+                                if (init_cpb_offset == null)
                                 {
-                                    init_cpb_of = new List<long>();
+                                    init_cpb_offset = new List<long>();
                                 }
                                 /// <summary>
                                 /// Number of bits used to represent initial_cpb_removal_delay and initial_cpb_removal_delay_offset.
                                 /// </summary>
-                                byte initial_cpb_removal_delay_length_minus1 = (byte)(vui_parameters.nal_hrd_parameters.initial_cpb_removal_delay_length_minus1 + 1);
-                                // The local above holds the field width itself, already increased
-                                // by one. Example: a stored 23 gives 24 bits.
+                                byte initial_cpb_removal_delay_length = (byte)(vui_parameters.nal_hrd_parameters.initial_cpb_removal_delay_length_minus1 + 1);
+                                // The stored value is the width minus one. Example: a stored 23
+                                // gives 24 bits.
                                 for (ulong SchedSelIdx = 0; SchedSelIdx <= vui_parameters.nal_hrd_parameters.cpb_cnt_minus1; SchedSelIdx++)
                                 {
-                                    init_cpb.Add((long)unit.bitReader.GetBits(initial_cpb_removal_delay_length_minus1));
-                                    init_cpb_of.Add((long)unit.bitReader.GetBits(initial_cpb_removal_delay_length_minus1));
+                                    init_cpb.Add((long)unit.bitReader.GetBits(initial_cpb_removal_delay_length));
+                                    init_cpb_offset.Add((long)unit.bitReader.GetBits(initial_cpb_removal_delay_length));
                                 }
                             }
                             if (vui_parameters.vcl_hrd_parameters_present_flag)
@@ -2089,27 +2088,27 @@ namespace Muxer.AvcCorrector
                                 {
                                     init_cpb = new List<long>();
                                 }
-                                if (init_cpb_of == null)
+                                if (init_cpb_offset == null)
                                 {
-                                    init_cpb_of = new List<long>();
+                                    init_cpb_offset = new List<long>();
                                 }
                                 /// <summary>
                                 /// Number of bits used to represent initial_cpb_removal_delay and initial_cpb_removal_delay_offset.
                                 /// </summary>
-                                byte initial_cpb_removal_delay_length_minus1 = (byte)(vui_parameters.vcl_hrd_parameters.initial_cpb_removal_delay_length_minus1 + 1);
+                                byte initial_cpb_removal_delay_length = (byte)(vui_parameters.vcl_hrd_parameters.initial_cpb_removal_delay_length_minus1 + 1);
                                 for (ulong SchedSelIdx = 0; SchedSelIdx <= vui_parameters.vcl_hrd_parameters.cpb_cnt_minus1; SchedSelIdx++)
                                 {
-                                    init_cpb.Add((long)unit.bitReader.GetBits(initial_cpb_removal_delay_length_minus1));
-                                    init_cpb_of.Add((long)unit.bitReader.GetBits(initial_cpb_removal_delay_length_minus1));
+                                    init_cpb.Add((long)unit.bitReader.GetBits(initial_cpb_removal_delay_length));
+                                    init_cpb_offset.Add((long)unit.bitReader.GetBits(initial_cpb_removal_delay_length));
                                 }
                             }
                             if (init_cpb != null)
                             {
                                 initial_cpb_removal_delay = init_cpb.ToArray();
                             }
-                            if (init_cpb_of != null)
+                            if (init_cpb_offset != null)
                             {
-                                initial_cpb_removal_delay_offset = init_cpb_of.ToArray();
+                                initial_cpb_removal_delay_offset = init_cpb_offset.ToArray();
                             }
                         }
                     }
@@ -2210,14 +2209,14 @@ namespace Muxer.AvcCorrector
                             if (vui_parameters.nal_hrd_parameters_present_flag ||
                                 vui_parameters.vcl_hrd_parameters_present_flag)
                             {
-                                byte cpb_removal_delay_length_minus1 = (byte)(
+                                byte cpb_removal_delay_length = (byte)(
                                     vui_parameters.nal_hrd_parameters_present_flag ? vui_parameters.nal_hrd_parameters.cpb_removal_delay_length_minus1 + 1 :
                                     vui_parameters.vcl_hrd_parameters_present_flag ? vui_parameters.vcl_hrd_parameters.cpb_removal_delay_length_minus1 + 1 : 24);
-                                byte dpb_output_delay_length_minus1 = (byte)(
+                                byte dpb_output_delay_length = (byte)(
                                     vui_parameters.nal_hrd_parameters_present_flag ? vui_parameters.nal_hrd_parameters.dpb_output_delay_length_minus1 + 1 :
                                     vui_parameters.vcl_hrd_parameters_present_flag ? vui_parameters.vcl_hrd_parameters.dpb_output_delay_length_minus1 + 1 : 24);
-                                cpb_removal_delay = unit.bitReader.GetBits(cpb_removal_delay_length_minus1);
-                                dpb_output_delay = unit.bitReader.GetBits(dpb_output_delay_length_minus1);
+                                cpb_removal_delay = unit.bitReader.GetBits(cpb_removal_delay_length);
+                                dpb_output_delay = unit.bitReader.GetBits(dpb_output_delay_length);
                                 delays_set = true;
                             }
                             #endregion Presence of timing.
@@ -2814,12 +2813,12 @@ namespace Muxer.AvcCorrector
                 /// </summary>
                 private bool FillBuffer(BufferedStream bsr, out long offset, out long size)
                 {
-                    long offset1 = bsr.Position;
+                    long position = bsr.Position;
                     long length = bsr.Length;
                     // offset is the file position where the buffered bytes begin. The bytes
                     // already in the buffer are counted back from the current stream position.
-                    offset = offset1 - bufferPosition;
-                    while (offset1 < length)
+                    offset = position - bufferPosition;
+                    while (position < length)
                     {
                         // The buffer grows by bufferAddLength whenever it is full. Each growth
                         // copies the whole array, so a very large access unit costs several
@@ -2830,7 +2829,7 @@ namespace Muxer.AvcCorrector
                             Array.Resize(ref buffer, bufferCurrentLength);
                         }
                         buffer[bufferPosition] = (byte)bsr.ReadByte();
-                        offset1++;
+                        position++;
                         // A match needs a full four-byte start code 00 00 00 01 followed by a
                         // delimiter type of 9 or 24. A three-byte start code never ends an access
                         // unit here. The test bufferPosition > 4 ignores the start code at the
@@ -2866,7 +2865,7 @@ namespace Muxer.AvcCorrector
                 /// its own start code. The return value is FillBuffer's, so false means this is the
                 /// last access unit.
                 /// </summary>
-                private bool GetNextNalUnit(BufferedStream bsr, out List<nal_unit> rbspes, out long offset, out long size)
+                private bool GetNextAccessUnit(BufferedStream bsr, out List<nal_unit> rbspes, out long offset, out long size)
                 {
                     bool retValue = FillBuffer(bsr, out offset, out size);
                     
@@ -2962,34 +2961,34 @@ namespace Muxer.AvcCorrector
                     return false;
                 }
 
-                private byte GetFrameType(List<nal_unit> nul)
+                private byte GetFrameType(List<nal_unit> rbspes)
                 {
                     /// <summary>
                     /// primary_pic_type
                     /// </summary>
-                    foreach (nal_unit nu in nul)
+                    foreach (nal_unit unit in rbspes)
                     {
-                        if (nu.nal_unit_type == 9)
+                        if (unit.nal_unit_type == 9)
                         {
                             // The top three bits of the first payload byte are primary_pic_type.
-                            return (byte)(nu.bitReader.buffer[0] >> 5);
+                            return (byte)(unit.bitReader.buffer[0] >> 5);
                         }
                     }
                     /// <summary>
                     /// slice_type
                     /// </summary>
-                    foreach (nal_unit nu in nul)
+                    foreach (nal_unit unit in rbspes)
                     {
-                        if (nu.nal_unit_type == 1 ||
-                            nu.nal_unit_type == 5 ||
-                            nu.nal_unit_type == 19 ||
-                            nu.nal_unit_type == 20)
+                        if (unit.nal_unit_type == 1 ||
+                            unit.nal_unit_type == 5 ||
+                            unit.nal_unit_type == 19 ||
+                            unit.nal_unit_type == 20)
                         {
-                            slice_header sliceheader = new slice_header(nu, null);
+                            slice_header sliceheader = new slice_header(unit, null);
                             byte primary_pic_type = sliceheader.ToAccessUnitDelimiterRbsp().primary_pic_type;
                             // The slice header parse advanced the reader. It is reset so that
                             // later parsers start at the unit's beginning.
-                            nu.bitReader.Reset();
+                            unit.bitReader.Reset();
                             return primary_pic_type;
                         }
                     }
@@ -3028,7 +3027,7 @@ namespace Muxer.AvcCorrector
                         do
                         {
                             frameNals = new FrameNals();
-                            not_finish = GetNextNalUnit(bsr, out frameNals.rbspes, out frameNals.offset, out frameNals.size);
+                            not_finish = GetNextAccessUnit(bsr, out frameNals.rbspes, out frameNals.offset, out frameNals.size);
                             frameNals.frameType = GetFrameType(frameNals.rbspes);
                             frameNals.GOPstart = HaveSeqParameterSet(frameNals);
                             frameNals.end_of_stream = (frameNals.rbspes[frameNals.rbspes.Count - 1].nal_unit_type == 10) ||
@@ -3224,9 +3223,9 @@ namespace Muxer.AvcCorrector
                     /// Parses all nal_units and fills the frame_info fields.
                     /// </summary>
                     frame_info frameInfo = new frame_info();
-                    foreach (nal_unit bp in inList)
+                    foreach (nal_unit unit in inList)
                     {
-                        switch (bp.nal_unit_type)
+                        switch (unit.nal_unit_type)
                         {
                             case 6: // SEI.
                                 if (frameInfo.sei == null)
@@ -3235,7 +3234,7 @@ namespace Muxer.AvcCorrector
                                 }
                                 // Without VUI from an earlier frame, the SEI is parsed with this
                                 // access unit's SPS. That SPS has to come before the SEI.
-                                frameInfo.sei.Add(new sei_rbsp(bp, vui_parameters == null ? frameInfo.seq_parameter_set.vui_parameter : vui_parameters));
+                                frameInfo.sei.Add(new sei_rbsp(unit, vui_parameters == null ? frameInfo.seq_parameter_set.vui_parameter : vui_parameters));
                                 if (GOPstart && dts_offset != 0)
                                 {
                                     dts_offset = 0;
@@ -3246,21 +3245,21 @@ namespace Muxer.AvcCorrector
                             case 15:
                                 if (frameInfo.seq_parameter_set == null)
                                 {
-                                    frameInfo.seq_parameter_set = new seq_parameter_set_rbsp(bp);
+                                    frameInfo.seq_parameter_set = new seq_parameter_set_rbsp(unit);
                                 }
                                 break;
 
                             case 8: // PPS.
                                 if (frameInfo.pic_parameter_set == null)
                                 {
-                                    frameInfo.pic_parameter_set = new pic_parameter_set_rbsp(bp);
+                                    frameInfo.pic_parameter_set = new pic_parameter_set_rbsp(unit);
                                 }
                                 break;
 
                             case 9: // AU_DELIMITER.
                                 if (frameInfo.access_unit_delimiter == null)
                                 {
-                                    frameInfo.access_unit_delimiter = new access_unit_delimiter_rbsp(bp);
+                                    frameInfo.access_unit_delimiter = new access_unit_delimiter_rbsp(unit);
                                 }
                                 break;
 
@@ -3279,7 +3278,7 @@ namespace Muxer.AvcCorrector
                                 {
                                     // If no SPS has come before the slice in this access unit,
                                     // only the first three header fields are read.
-                                    slice_header sliceheader = new slice_header(bp, frameInfo.seq_parameter_set);
+                                    slice_header sliceheader = new slice_header(unit, frameInfo.seq_parameter_set);
                                     /// <summary>
                                     /// Get sliceheader because seq_parameter_set might be null when first parsed NAL
                                     /// </summary>
@@ -3301,7 +3300,7 @@ namespace Muxer.AvcCorrector
                         }
                         // Each reader is reset so that ParseRbspes reads every unit from its
                         // start.
-                        bp.bitReader.Reset();
+                        unit.bitReader.Reset();
                     }
                     return frameInfo;
                 }
@@ -3316,33 +3315,33 @@ namespace Muxer.AvcCorrector
                         /// </summary>
                         return (byte)(1);
                     }
-                    int ti = (int)(vui_parameters.time_scale);
-                    int ut = (int)(vui_parameters.num_units_in_tick);
+                    int time_scale = (int)(vui_parameters.time_scale);
+                    int num_units_in_tick = (int)(vui_parameters.num_units_in_tick);
                     // Example: time_scale 48000 and num_units_in_tick 1001 give 23.976 and code 1,
                     // while 50 and 1 give 25 and code 3. A num_units_in_tick of 0 gives an
                     // infinite or NaN ratio, which falls through to 1.
-                    float fr = (float)ti / (ut * 2);
-                    if ((fr > 23.975023976023977) && (fr < 23.97702397602398))
+                    float frame_rate = (float)time_scale / (num_units_in_tick * 2);
+                    if ((frame_rate > 23.975023976023977) && (frame_rate < 23.97702397602398))
                     {
                         return (byte)(1);
                     }
-                    else if ((fr > 23.999) && (fr < 24.001))
+                    else if ((frame_rate > 23.999) && (frame_rate < 24.001))
                     {
                         return (byte)(2);
                     }
-                    else if ((fr > 24.999) && (fr < 25.001))
+                    else if ((frame_rate > 24.999) && (frame_rate < 25.001))
                     {
                         return (byte)(3);
                     }
-                    else if ((fr > 29.96902997002997) && (fr < 29.97102997002997))
+                    else if ((frame_rate > 29.96902997002997) && (frame_rate < 29.97102997002997))
                     {
                         return (byte)(4);
                     }
-                    else if ((fr > 49.999) && (fr < 50.001))
+                    else if ((frame_rate > 49.999) && (frame_rate < 50.001))
                     {
                         return (byte)(6);
                     }
-                    else if ((fr > 59.93905994005994) && (fr < 59.94105994005994))
+                    else if ((frame_rate > 59.93905994005994) && (frame_rate < 59.94105994005994))
                     {
                         return (byte)(7);
                     }
@@ -3378,10 +3377,10 @@ namespace Muxer.AvcCorrector
 
                 private byte[] GetClearSeiWithOffsetMetadata(byte frame_rate, uint PTS, int number_of_displayed_frames_in_GOP)
                 {
-                    byte[] clearOffsetMetadat = GetClearOffsetMetadata(frame_rate, PTS, number_of_displayed_frames_in_GOP);
+                    byte[] clearOffsetMetadata = GetClearOffsetMetadata(frame_rate, PTS, number_of_displayed_frames_in_GOP);
                     // 31 fixed bytes: 30 before the metadata plus the trailing 0x80. With 10 bytes
                     // of metadata the unit is 41 bytes.
-                    byte[] firstGopSeiData = new byte[31 + clearOffsetMetadat.Length];
+                    byte[] firstGopSeiData = new byte[31 + clearOffsetMetadata.Length];
                     // Indices 0 and 1 stay zero, which makes a three-byte start code. This meets
                     // Add003's need for two leading zero bytes.
                     firstGopSeiData[ 2] = 0x01;             // start code
@@ -3389,12 +3388,12 @@ namespace Muxer.AvcCorrector
                     firstGopSeiData[ 4] = 0x25;             // payloadType: MVC scalable nesting
                     // This covers everything from index 6 to the end of the metadata: 34 with 10
                     // bytes of metadata. A single byte, so it has to stay below 255.
-                    firstGopSeiData[ 5] = (byte)(24 + clearOffsetMetadat.Length);   // payloadSize
+                    firstGopSeiData[ 5] = (byte)(24 + clearOffsetMetadata.Length);   // payloadSize
                     firstGopSeiData[ 6] = 0xC0;             // operation point flags
                     firstGopSeiData[ 7] = 0x10;
                     firstGopSeiData[ 8] = 0x05;             // payloadType: user_data_unregistered
                     // 16 uuid bytes, 4 type bytes and the metadata: 30 with 10 bytes.
-                    firstGopSeiData[ 9] = (byte)(20 + clearOffsetMetadat.Length);   // payloadSize
+                    firstGopSeiData[ 9] = (byte)(20 + clearOffsetMetadata.Length);   // payloadSize
                     firstGopSeiData[10] = 0x17;             // uuid_iso_iec_11578
                     firstGopSeiData[11] = 0xEE;
                     firstGopSeiData[12] = 0x8C;
@@ -3415,14 +3414,14 @@ namespace Muxer.AvcCorrector
                     firstGopSeiData[27] = 0x46;
                     firstGopSeiData[28] = 0x4D;
                     firstGopSeiData[29] = 0x44;
-                    Array.Copy(clearOffsetMetadat, 0, firstGopSeiData, 30, clearOffsetMetadat.Length);
+                    Array.Copy(clearOffsetMetadata, 0, firstGopSeiData, 30, clearOffsetMetadata.Length);
                     firstGopSeiData[firstGopSeiData.Length - 1] = 0x80;
                     return firstGopSeiData;
                 }
 
                 #region ParseRbspes.
 
-                private frame_info ParseRbspes(List<nal_unit> inList, seq_parameter_set_rbsp.vui_parameters vui_parameters, ref int dts_offset, int BAfterCount, bool GOPstart, bool correctInAnyCase, bool forSPI, int GOPFrames)
+                private frame_info ParseRbspes(List<nal_unit> inList, seq_parameter_set_rbsp.vui_parameters vui_parameters, ref int dts_offset, int BAfterCount, bool GOPstart, bool correctInAnyCase, bool forSPI, int GOPFramesCount)
                 {
                     // PreParseRbspes gets a copy of dts_offset, so its resets at a GOP start never
                     // reach the caller. Only the resets further down in this method change the
@@ -3507,30 +3506,30 @@ namespace Muxer.AvcCorrector
                                                     correctedFrameInfo.seq_parameter_set.vui_parameter.pic_struct_present_flag :
                                                     vui_parameters.pic_struct_present_flag)
                                                 {
-                                                    foreach (nal_unit rbsp_3 in inList)
+                                                    foreach (nal_unit unit in inList)
                                                     {
-                                                        if (rbsp_3.nal_unit_type == 6)
+                                                        if (unit.nal_unit_type == 6)
                                                         {
-                                                            if (rbsp_3.bitReader.buffer[0] == 0x01)
+                                                            if (unit.bitReader.buffer[0] == 0x01)
                                                             {
-                                                                int posS = rbsp_3.bitReader.bufferPos;
-                                                                byte posAddS = rbsp_3.bitReader.bufferPosAdditional;
-                                                                sei_rbsp sei2 = new sei_rbsp(rbsp_3, vui_parameters);
-                                                                rbsp_3.bitReader.bufferPos = posS;
-                                                                rbsp_3.bitReader.bufferPosAdditional = posAddS;
+                                                                int posS = unit.bitReader.bufferPos;
+                                                                byte posAddS = unit.bitReader.bufferPosAdditional;
+                                                                sei_rbsp sei2 = new sei_rbsp(unit, vui_parameters);
+                                                                unit.bitReader.bufferPos = posS;
+                                                                unit.bitReader.bufferPosAdditional = posAddS;
                                                                 if (sei2 != null && sei2.sei_message_list != null && sei2.sei_message_list.Count > 0 && sei2.sei_message_list[0] != null)
                                                                 {
                                                                     pic_timings = sei2.sei_message_list[0].pic_timing_value;
                                                                     break;
                                                                 }
                                                             }
-                                                            if (rbsp_3.bitReader.buffer[0] == 0x25)
+                                                            if (unit.bitReader.buffer[0] == 0x25)
                                                             {
-                                                                int posS = rbsp_3.bitReader.bufferPos;
-                                                                byte posAddS = rbsp_3.bitReader.bufferPosAdditional;
-                                                                sei_rbsp sei2 = new sei_rbsp(rbsp_3, vui_parameters);
-                                                                rbsp_3.bitReader.bufferPos = posS;
-                                                                rbsp_3.bitReader.bufferPosAdditional = posAddS;
+                                                                int posS = unit.bitReader.bufferPos;
+                                                                byte posAddS = unit.bitReader.bufferPosAdditional;
+                                                                sei_rbsp sei2 = new sei_rbsp(unit, vui_parameters);
+                                                                unit.bitReader.bufferPos = posS;
+                                                                unit.bitReader.bufferPosAdditional = posAddS;
                                                                 if (sei2 != null && sei2.sei_message_list != null && sei2.sei_message_list.Count > 0 &&
                                                                     sei2.sei_message_list[0] != null && sei2.sei_message_list[0].mvc_scalable_nesting_value != null && sei2.sei_message_list[0].mvc_scalable_nesting_value.message != null &&
                                                                     sei2.sei_message_list[0].mvc_scalable_nesting_value.message.pic_timing_value != null)
@@ -4017,7 +4016,7 @@ namespace Muxer.AvcCorrector
                                                         // picture timing. It uses PTS 0 and the number of
                                                         // frames collected for this GOP.
                                                         sbuf = Add003(GetClearSeiWithOffsetMetadata(
-                                                            GetFrameRate(vui_parameters), 0, GOPFrames));
+                                                            GetFrameRate(vui_parameters), 0, GOPFramesCount));
                                                         mse.Write(sbuf, 0, sbuf.Length);
                                                     }
                                                 }
