@@ -1753,7 +1753,7 @@ namespace Muxer.AvcCorrector
                                 bw.WriteUe(applicable_op_num_target_views_minus1[i][j]);
                                 for (ulong k = 0; k <= applicable_op_num_target_views_minus1[i][j]; k++)
                                 {
-                                    bw.WriteUe((ulong)applicable_op_target_view_id[i][j][k]);
+                                    bw.WriteUe(applicable_op_target_view_id[i][j][k]);
                                 }
                                 bw.WriteUe(applicable_op_num_views_minus1[i][j]);
                             }
@@ -2156,21 +2156,13 @@ namespace Muxer.AvcCorrector
                         /// </summary>
                         public TimeWithFrames GetTime()
                         {
-                            byte hours_value = 0;
-                            byte minutes_value = 0;
-                            byte seconds_value = 0;
-                            byte n_frames = 0;
                             // Null when pic_struct was absent or gave no timestamps. Values not
                             // present in the first timestamp stay 0.
                             if (pic_timings == null || pic_timings.Length == 0)
                             {
                                 return null;
                             }
-                            hours_value = pic_timings[0].hours_value;
-                            minutes_value = pic_timings[0].minutes_value;
-                            seconds_value = pic_timings[0].seconds_value;
-                            n_frames = pic_timings[0].n_frames;
-                            return new TimeWithFrames(hours_value, minutes_value, seconds_value, n_frames);
+                            return new TimeWithFrames(pic_timings[0].hours_value, pic_timings[0].minutes_value, pic_timings[0].seconds_value, pic_timings[0].n_frames);
                         }
 
                         private int GetNumClockTS(byte pic_struct)
@@ -2645,14 +2637,14 @@ namespace Muxer.AvcCorrector
                         {
                             if (sliceheader.field_pic_flag)
                             {
-                                return (byte)(1);
+                                return 1;
                             }
                             else
                             {
-                                return (byte)(0);
+                                return 0;
                             }
                         }
-                        return (byte)(255);
+                        return 255;
                     }
                 }
 
@@ -2664,18 +2656,18 @@ namespace Muxer.AvcCorrector
                         {
                             case 1: // Field.
                             case 2:
-                                return (byte)(1);
+                                return 1;
                             case 0: // Frame or field pair.
                             case 3:
                             case 4:
-                                return (byte)(2);
+                                return 2;
                             case 5: // Field triplet.
                             case 6:
-                                return (byte)(3);
+                                return 3;
                             case 7: // Frame doubling.
-                                return (byte)(4);
+                                return 4;
                             case 8: // Frame tripling.
-                                return (byte)(6);
+                                return 6;
                         }
                         // Unknown values, including 255, count as a frame.
                         return 2;
@@ -3313,7 +3305,7 @@ namespace Muxer.AvcCorrector
                         /// <summary>
                         /// Defaults to 23.976 Hz.
                         /// </summary>
-                        return (byte)(1);
+                        return 1;
                     }
                     int time_scale = (int)(vui_parameters.time_scale);
                     int num_units_in_tick = (int)(vui_parameters.num_units_in_tick);
@@ -3323,30 +3315,30 @@ namespace Muxer.AvcCorrector
                     float frame_rate = (float)time_scale / (num_units_in_tick * 2);
                     if ((frame_rate > 23.975023976023977) && (frame_rate < 23.97702397602398))
                     {
-                        return (byte)(1);
+                        return 1;
                     }
                     else if ((frame_rate > 23.999) && (frame_rate < 24.001))
                     {
-                        return (byte)(2);
+                        return 2;
                     }
                     else if ((frame_rate > 24.999) && (frame_rate < 25.001))
                     {
-                        return (byte)(3);
+                        return 3;
                     }
                     else if ((frame_rate > 29.96902997002997) && (frame_rate < 29.97102997002997))
                     {
-                        return (byte)(4);
+                        return 4;
                     }
                     else if ((frame_rate > 49.999) && (frame_rate < 50.001))
                     {
-                        return (byte)(6);
+                        return 6;
                     }
                     else if ((frame_rate > 59.93905994005994) && (frame_rate < 59.94105994005994))
                     {
-                        return (byte)(7);
+                        return 7;
                     }
                     // Rates not listed, such as 30 or 60, also give 1.
-                    return (byte)(1);
+                    return 1;
                 }
 
                 /// <summary>

@@ -31,7 +31,7 @@ namespace Muxer.AvcCorrector {
 				// Remaining count after taking the rest of the current byte; the alignment shift
 				// below places those bits above the remaining ones.
 				count -= (byte)(8 - bufferPosAdditional);
-				ret = (UInt64)((byte)(buffer[bufferPos] << bufferPosAdditional));
+				ret = (byte)(buffer[bufferPos] << bufferPosAdditional);
 				UInt64 shift;
 				if(count >= bufferPosAdditional) {
 					shift = (UInt64)(count - bufferPosAdditional);
@@ -50,7 +50,7 @@ namespace Muxer.AvcCorrector {
 				}
 				if(count > 0)
 					ret |= (UInt64)(buffer[bufferPos]) >> (byte)(8 - count);
-				bufferPosAdditional = (byte)count;
+				bufferPosAdditional = count;
 			}
 			return ret;
 		}
@@ -63,8 +63,7 @@ namespace Muxer.AvcCorrector {
 			return ret;
 		}
 		public UInt64 GetBits(byte count) {
-			UInt64 ret = GetBufferBits(count);
-			return ret;
+			return GetBufferBits(count);
 		}
 		/// <summary>
 		/// Exp-Golomb-coded syntax element with the ue(v) descriptor
