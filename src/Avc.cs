@@ -2070,9 +2070,7 @@ namespace Muxer.AvcCorrector
                                 {
                                     init_cpb_offset = new List<long>();
                                 }
-                                /// <summary>
-                                /// Number of bits used to represent initial_cpb_removal_delay and initial_cpb_removal_delay_offset.
-                                /// </summary>
+                                // Number of bits used to represent initial_cpb_removal_delay and initial_cpb_removal_delay_offset.
                                 byte initial_cpb_removal_delay_length = (byte)(vui_parameters.nal_hrd_parameters.initial_cpb_removal_delay_length_minus1 + 1);
                                 // The stored value is the width minus one. Example: a stored 23
                                 // gives 24 bits.
@@ -2092,9 +2090,7 @@ namespace Muxer.AvcCorrector
                                 {
                                     init_cpb_offset = new List<long>();
                                 }
-                                /// <summary>
-                                /// Number of bits used to represent initial_cpb_removal_delay and initial_cpb_removal_delay_offset.
-                                /// </summary>
+                                // Number of bits used to represent initial_cpb_removal_delay and initial_cpb_removal_delay_offset.
                                 byte initial_cpb_removal_delay_length = (byte)(vui_parameters.vcl_hrd_parameters.initial_cpb_removal_delay_length_minus1 + 1);
                                 for (ulong SchedSelIdx = 0; SchedSelIdx <= vui_parameters.vcl_hrd_parameters.cpb_cnt_minus1; SchedSelIdx++)
                                 {
@@ -2398,9 +2394,7 @@ namespace Muxer.AvcCorrector
                                         vui_parameters.nal_hrd_parameters.time_offset_length :
                                             vui_parameters.vcl_hrd_parameters_present_flag ?
                                             vui_parameters.vcl_hrd_parameters.time_offset_length : (byte)24;
-                                    /// <summary>
-                                    /// Ignore if time_offset_length is 0.
-                                    /// </summary>
+                                    // Ignore if time_offset_length is 0.
                                     if (time_offset_length > 0)
                                     {
                                         time_offset = (long)unit.bitReader.GetBits(time_offset_length);
@@ -2410,9 +2404,7 @@ namespace Muxer.AvcCorrector
                                         // inverted low 24 bits are 1, and 1 + 1 negated gives -2.
                                         if ((time_offset & ((long)1 << (time_offset_length - 1))) != 0)
                                         {
-                                            /// <summary>
-                                            /// Sign extension: -((~dt & ((1 << dt_len)-1)) + 1).
-                                            /// </summary>
+                                            // Sign extension.
                                             time_offset = -(((~time_offset) & (((long)1 << time_offset_length) - 1)) + 1);
                                         }
                                     }
@@ -2846,9 +2838,7 @@ namespace Muxer.AvcCorrector
                         bufferPosition++;
                     }
                     size = bsr.Position - offset;
-                    /// <summary>
-                    /// false means the end of the stream was reached.
-                    /// </summary>
+                    // false means the end of the stream was reached.
                     return false;
                 }
 
@@ -2861,9 +2851,7 @@ namespace Muxer.AvcCorrector
                 {
                     bool retValue = FillBuffer(bsr, out offset, out size);
                     
-                    /// <summary>
-                    /// Initializes a new instance of the rbspes.
-                    /// </summary>
+                    // Initializes a new instance of the rbspes.
                     rbspes = new List<nal_unit>();
 
                     int pos0 = 0,
@@ -2872,9 +2860,7 @@ namespace Muxer.AvcCorrector
 
                     byte[] curArray;
 
-                    /// <summary>
-                    /// Splits the buffer at every start code found after the first one.
-                    /// </summary>
+                    // Splits the buffer at every start code found after the first one.
                     for (int i = 5; i < bufferPosition - 3; i++)
                     {
                         // The scan starts at index 5, past the access unit's own start code and
@@ -2902,9 +2888,7 @@ namespace Muxer.AvcCorrector
                         }
                     }
 
-                    /// <summary>
-                    /// At the end of the stream the rest of the buffer is the last NAL unit.
-                    /// </summary>
+                    // At the end of the stream the rest of the buffer is the last NAL unit.
                     if (!retValue && pos0 < bufferPosition)
                     {
                         // When the read ended at the next delimiter, the last split point found is
@@ -2916,9 +2900,7 @@ namespace Muxer.AvcCorrector
                         rbspes.Add(new nal_unit(curArray));
                     }
 
-                    /// <summary>
-                    /// Continues after the start code and delimiter of the next access unit.
-                    /// </summary>
+                    // Continues after the start code and delimiter of the next access unit.
                     if (retValue)
                     {
                         // The read that just ended took the next unit's four-byte start code and
@@ -2955,9 +2937,7 @@ namespace Muxer.AvcCorrector
 
                 private byte GetFrameType(List<nal_unit> rbspes)
                 {
-                    /// <summary>
-                    /// primary_pic_type
-                    /// </summary>
+                    // primary_pic_type
                     foreach (nal_unit unit in rbspes)
                     {
                         if (unit.nal_unit_type == 9)
@@ -2966,9 +2946,7 @@ namespace Muxer.AvcCorrector
                             return (byte)(unit.bitReader.buffer[0] >> 5);
                         }
                     }
-                    /// <summary>
-                    /// slice_type
-                    /// </summary>
+                    // slice_type
                     foreach (nal_unit unit in rbspes)
                     {
                         if (unit.nal_unit_type == 1 ||
@@ -2994,9 +2972,7 @@ namespace Muxer.AvcCorrector
                 /// </summary>
                 public frame_info[] GetNextGOP(out bool not_finish, bool forSPI)
                 {
-                    /// <summary>
-                    /// Initializes GOPFrames.
-                    /// </summary>
+                    // Initializes GOPFrames.
                     GOPFrames = new List<FrameNals>();
 
                     not_finish = false;
@@ -3011,9 +2987,7 @@ namespace Muxer.AvcCorrector
                     
                     FrameNals frameNals;
 
-                    /// <summary>
-                    /// Collects the frames of the GOP.
-                    /// </summary>
+                    // Collects the frames of the GOP.
                     try
                     {
                         do
@@ -3040,9 +3014,7 @@ namespace Muxer.AvcCorrector
                             {
                                 if (buffered_frame_nals == null)
                                 {
-                                    /// <summary>
-                                    /// First frame is GOP start and end reached (only one picture in file)
-                                    /// </summary>
+                                    // First frame is GOP start and end reached (only one picture in file)
                                     if (frameNals.end_of_stream)
                                     {
                                         break;
@@ -3060,11 +3032,9 @@ namespace Muxer.AvcCorrector
                         }
                         while (not_finish);
 
-                        #region BAft Counting
-                        /**
-                          * setup BAft counter for all frames in GOP 
-                          * (count BA frames after current access unit)
-                          */
+                        #region BAfterCount counting
+                        // Sets BAfterCount for all frames in the GOP
+                        // (the count of B frames after each anchor).
                         int cur_anchor_ix = 0;
                         int cur_BAfterCount = 0;
                         // The count starts at index 1, and frame 0 is always treated as an anchor,
@@ -3089,7 +3059,7 @@ namespace Muxer.AvcCorrector
                         // The last anchor gets the B frames that follow it up to the end of the
                         // GOP.
                         GOPFrames[cur_anchor_ix].BAfterCount = cur_BAfterCount;
-                        #endregion BAft Counting
+                        #endregion BAfterCount counting
 
                         for (int i = 0; i < GOPFrames.Count; i++)
                         {
@@ -3211,9 +3181,7 @@ namespace Muxer.AvcCorrector
 
                 private frame_info PreParseRbspes(List<nal_unit> inList, seq_parameter_set_rbsp.vui_parameters vui_parameters, ref int dts_offset, bool GOPstart)
                 {
-                    /// <summary>
-                    /// Parses all nal_units and fills the frame_info fields.
-                    /// </summary>
+                    // Parses all nal_units and fills the frame_info fields.
                     frame_info frameInfo = new frame_info();
                     foreach (nal_unit unit in inList)
                     {
@@ -3263,17 +3231,13 @@ namespace Muxer.AvcCorrector
                                 {
                                     dts_offset = 0;
                                 }
-                                /// <summary>
-                                /// Not every access unit has an access_unit_delimiter.
-                                /// </summary>
+                                // Not every access unit has an access_unit_delimiter.
                                 if (frameInfo.access_unit_delimiter == null || frameInfo.sliceheader == null)
                                 {
                                     // If no SPS has come before the slice in this access unit,
                                     // only the first three header fields are read.
                                     slice_header sliceheader = new slice_header(unit, frameInfo.seq_parameter_set);
-                                    /// <summary>
-                                    /// Get sliceheader because seq_parameter_set might be null when first parsed NAL
-                                    /// </summary>
+                                    // Get sliceheader because seq_parameter_set might be null when first parsed NAL
                                     if (frameInfo.sliceheader == null)
                                     {
                                         frameInfo.sliceheader = sliceheader;
@@ -3302,9 +3266,7 @@ namespace Muxer.AvcCorrector
                 {
                     if (vui_parameters == null)
                     {
-                        /// <summary>
-                        /// Defaults to 23.976 Hz.
-                        /// </summary>
+                        // Defaults to 23.976 Hz.
                         return 1;
                     }
                     int time_scale = (int)(vui_parameters.time_scale);
@@ -3476,15 +3438,11 @@ namespace Muxer.AvcCorrector
                                     ms.Write(rbsp.inArray, 0, rbsp.inArray.Length);
                                     if (correctedFrameInfo.needCorrect || correctInAnyCase)
                                     {
-                                        /// <summary>
-                                        /// MVC scalable nesting SEIs are handled below.
-                                        /// </summary>
+                                        // MVC scalable nesting SEIs are handled below.
                                         if (rbsp.bitReader.buffer[0] != 0x25)
                                         {
                                             MemoryStream outNal = new MemoryStream();
-                                            /// <summary>
-                                            /// Rewrites the buffering period and picture timing SEIs.
-                                            /// </summary>
+                                            // Rewrites the buffering period and picture timing SEIs.
                                             if (createSeiList)
                                             {
                                                 sei_rbsp.sei_message.pic_timing pic_timings = null;
@@ -3547,19 +3505,13 @@ namespace Muxer.AvcCorrector
                                                     // leading zero bytes, so a three-byte or four-byte
                                                     // start code stays as it was.
                                                     bw.FillByByte(0, rbsp.before0count);
-                                                    /// <summary>
-                                                    /// Start code.
-                                                    /// </summary>
+                                                    // Start code.
                                                     bw.SetBits(1, 8);
 
-                                                    /// <summary>
-                                                    /// SEI NAL unit.
-                                                    /// </summary>
+                                                    // SEI NAL unit.
                                                     bw.SetBits(6, 8);
 
-                                                    /// <summary>
-                                                    /// Buffering period SEI - 0
-                                                    /// </summary>
+                                                    // Buffering period SEI - 0
                                                     bw.SetBits(0, 8);
                                                     // A one-byte payloadSize is reserved here and filled
                                                     // by WriteSize once the payload is complete. The
@@ -3607,19 +3559,13 @@ namespace Muxer.AvcCorrector
                                                 {
                                                     BitWriter bw = new BitWriter();
                                                     bw.FillByByte(0, rbsp.before0count);
-                                                    /// <summary>
-                                                    /// Start code.
-                                                    /// </summary>
+                                                    // Start code.
                                                     bw.SetBits(1, 8);
 
-                                                    /// <summary>
-                                                    /// SEI NAL unit.
-                                                    /// </summary>
+                                                    // SEI NAL unit.
                                                     bw.SetBits(6, 8);
 
-                                                    /// <summary>
-                                                    /// Picture timing SEI — 1
-                                                    /// </summary>
+                                                    // Picture timing SEI — 1
                                                     bw.SetBits(1, 8);
                                                     bw.ReserveSize("size", 1);
                                                     // cpb_removal_delay is the field-unit count since
@@ -3778,9 +3724,7 @@ namespace Muxer.AvcCorrector
                                     // the original SPS.
                                     if (forSPI)
                                     {
-                                        /// <summary>
-                                        /// Computes HRD parameters for the existing SPS.
-                                        /// </summary>
+                                        // Computes HRD parameters for the existing SPS.
                                         correctedFrameInfo.seq_parameter_set.vui_parameter.nal_hrd_parameters = new seq_parameter_set_rbsp.hrd_parameters();
                                         correctedFrameInfo.seq_parameter_set.GetHRDParameters(
                                             out correctedFrameInfo.seq_parameter_set.vui_parameter.nal_hrd_parameters.bit_rate_scale,
@@ -3795,9 +3739,7 @@ namespace Muxer.AvcCorrector
                                 }
                                 else
                                 {
-                                    /// <summary>
-                                    /// Rewrites existing SPS NAL with HRD.
-                                    /// </summary>
+                                    // Rewrites existing SPS NAL with HRD.
                                     correctedFrameInfo.seq_parameter_set.vui_parameter.nal_hrd_parameters_present_flag = !forSPI;
                                     correctedFrameInfo.seq_parameter_set.vui_parameter.nal_hrd_parameters = new seq_parameter_set_rbsp.hrd_parameters();
                                     correctedFrameInfo.seq_parameter_set.GetHRDParameters(
@@ -3855,9 +3797,7 @@ namespace Muxer.AvcCorrector
                                     if (isFirstNal)
                                     {
                                         isFirstNal = false;
-                                        /// <summary>
-                                        /// The frame has no SEI: the timing SEIs are created.
-                                        /// </summary>
+                                        // The frame has no SEI: the timing SEIs are created.
                                         bool MVC = false;
                                         // An access unit whose first unit has type 24, the other
                                         // delimiter FillBuffer splits on, is treated as MVC. Its
@@ -3867,9 +3807,7 @@ namespace Muxer.AvcCorrector
                                             MVC = true;
                                         }
 
-                                        /// <summary>
-                                        /// Initializes.
-                                        /// </summary>
+                                        // Initializes.
                                         bool createSeiList = false;
                                         if (correctedFrameInfo.sei == null)
                                         {
@@ -3880,9 +3818,7 @@ namespace Muxer.AvcCorrector
                                         {
                                             vui_parameters = correctedFrameInfo.seq_parameter_set.vui_parameter;
                                         }
-                                        /// <summary>
-                                        /// Reconstructs SEI.
-                                        /// </summary>
+                                        // Reconstructs SEI.
                                         if (correctedFrameInfo.needCorrect || correctInAnyCase)
                                         {
                                             if (createSeiList)
@@ -3894,14 +3830,10 @@ namespace Muxer.AvcCorrector
                                                     // code. The SEI case above copies the original count
                                                     // instead.
                                                     bw.FillByByte(0, 2);
-                                                    /// <summary>
-                                                    /// Start code.
-                                                    /// </summary>
+                                                    // Start code.
                                                     bw.SetBits(1, 8);
 
-                                                    /// <summary>
-                                                    /// SEI NAL unit.
-                                                    /// </summary>
+                                                    // SEI NAL unit.
                                                     bw.SetBits(6, 8);
 
                                                     if (MVC)
@@ -3913,9 +3845,7 @@ namespace Muxer.AvcCorrector
                                                         bw.SetBits(32, 8);
                                                         bw.SetBits(8, 8);
                                                     }
-                                                    /// <summary>
-                                                    /// Buffering period SEI - 0
-                                                    /// </summary>
+                                                    // Buffering period SEI - 0
                                                     bw.SetBits(0, 8);
                                                     bw.ReserveSize("size", 1);
                                                     bw.SetBits(1, 1);
@@ -3956,14 +3886,10 @@ namespace Muxer.AvcCorrector
                                                 {
                                                     BitWriter bw = new BitWriter();
                                                     bw.FillByByte(0, 2);
-                                                    /// <summary>
-                                                    /// Start code.
-                                                    /// </summary>
+                                                    // Start code.
                                                     bw.SetBits(1, 8);
 
-                                                    /// <summary>
-                                                    /// SEI NAL unit.
-                                                    /// </summary>
+                                                    // SEI NAL unit.
                                                     bw.SetBits(6, 8);
                                                     if (MVC)
                                                     {
@@ -3972,9 +3898,7 @@ namespace Muxer.AvcCorrector
                                                         bw.SetBits(192, 8);
                                                         bw.SetBits(16, 8);
                                                     }
-                                                    /// <summary>
-                                                    /// Picture timing SEI — 1
-                                                    /// </summary>
+                                                    // Picture timing SEI — 1
                                                     bw.SetBits(1, 8);
                                                     bw.ReserveSize("size", 1);
                                                     // Frames without their own picture timing always get
