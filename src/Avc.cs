@@ -408,7 +408,7 @@ namespace Muxer.AvcCorrector
                 public byte primary_pic_type = 0;
 
                 /// <summary>
-                /// Initializes a new instance of the access_unit_delimiter_rbsp wnth specified <see cref="nal_unit"/>.
+                /// Initializes a new instance of the access_unit_delimiter_rbsp with specified <see cref="nal_unit"/>.
                 /// </summary>
                 /// <param name="unit">Nal unit, containing RBSP</param>
                 public access_unit_delimiter_rbsp(nal_unit unit)
@@ -477,7 +477,7 @@ namespace Muxer.AvcCorrector
                 public bool field_pic_flag;
 
                 /// <summary>
-                /// Initializes a new instance of the slice_header swith specified <see cref="nal_unit"/>.
+                /// Initializes a new instance of the slice_header with specified <see cref="nal_unit"/>.
                 /// </summary>
                 /// <param name="unit">Nal unit, containing RBSP.</param>
                 /// <param name="seq_parameter_set">Sequence parameter set.</param>
@@ -728,7 +728,7 @@ namespace Muxer.AvcCorrector
             }
 
             /// <summary>
-            /// SPS contains data which is applied for sequence of picters.
+            /// SPS contains data which is applied for sequence of pictures.
             /// </summary>
             public class seq_parameter_set_rbsp : rbsp
             {
@@ -801,7 +801,7 @@ namespace Muxer.AvcCorrector
                 public bool seq_scaling_matrix_present_flag;
 
                 /// <summary>
-                /// Specifies the scalling.
+                /// Specifies the scaling.
                 /// </summary>
                 public long[][] seq_scaling_matrix = new long[8][];
 
